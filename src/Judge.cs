@@ -132,7 +132,9 @@ namespace Slither
                     float u = snakeTrail.Chunks[i].VertexData[j * 2].TextureCoordinate.X;
                     float nextU = snakeTrail.Chunks[i].VertexData[(j + 1) * 2].TextureCoordinate.X;
                     var passed = (currentU - u < Trail.MaxLength);
-                    var nextPassed = (currentU - nextU < Trail.MaxLength);
+                    // A point not laid yet holds U 0, so a segment whose next U is below its own
+                    // runs past the head and is not part of the trail.
+                    var nextPassed = (currentU - nextU < Trail.MaxLength) && (nextU >= u);
                     // Records the segment where the cutoff falls. The partial segment drawn after
                     // the loop closes the loop from the head to that point.
                     if (nextPassed && !passed)
