@@ -89,7 +89,8 @@ namespace Slither
 			UpdateView(SlitherGame.StageWidth,SlitherGame.StageHeight);
 			Tail.LoadContent(filename);
 			// the trail is seeded from the loaded position and direction, so it runs after the XML
-			// is read.
+			// is read. Its first points hold U 0, so the travelled distance starts again from 0.
+			Distance=0;
 			Tail.SetStartingPos(this);
 		}
 
