@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Media;
 using Xunit;
 using State = Slither.SlitherGame.GameState;
 
@@ -33,6 +34,7 @@ namespace Slither.Tests
             Assert.Equal(0, Game.CurrentLevel);
             Assert.Equal(3, Game.Pucks.Count);
             Assert.Equal(new Vector2(30, 10), Game.Pucks[2].Position);
+            Assert.Equal(MediaState.Playing, MediaPlayer.State);
         });
 
         [Fact]
