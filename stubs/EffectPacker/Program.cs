@@ -65,8 +65,8 @@ static class Program
         using (var w = new BinaryWriter(body, Encoding.UTF8, true))
         {
             w.Write(2);
-            ConstantBuffer(w, "vs_uniforms_vec4", 12, 0, 1, 2);
-            ConstantBuffer(w, "ps_uniforms_vec4", 2, 3, 4);
+            ConstantBuffer(w, "vs_uniforms_vec4", 12, (0, 0), (1, 4), (2, 8));
+            ConstantBuffer(w, "ps_uniforms_vec4", 2, (3, 0), (4, 1));
 
             w.Write(2);
             Shader(w, true, vertex);
@@ -112,18 +112,16 @@ static class Program
         return body.ToArray();
     }
 
-    // Each parameter takes as many vec4 registers as it has rows, in the order given.
-    static void ConstantBuffer(BinaryWriter w, string name, int registers, params int[] parameters)
+    // Each entry is a parameter index and the vec4 register it starts at.
+    static void ConstantBuffer(BinaryWriter w, string name, int registers, params (int parameter, int register)[] entries)
     {
         w.Write(name);
         w.Write((short)(registers * 16));
-        w.Write(parameters.Length);
-        int register = 0;
-        foreach (int parameter in parameters)
+        w.Write(entries.Length);
+        foreach (var (parameter, register) in entries)
         {
             w.Write(parameter);
             w.Write((ushort)(register * 16));
-            register += parameter <= 2 ? 4 : 1;
         }
     }
 
