@@ -70,24 +70,24 @@ static class Program
 
             w.Write(2);
             Shader(w, true, vertex);
+            w.Write((byte)0); // no samplers
+            w.Write((byte)1); // one constant buffer: vs_uniforms_vec4
             w.Write((byte)0);
-            w.Write((byte)1);
-            w.Write((byte)0);
-            w.Write((byte)2);
+            w.Write((byte)2); // two attributes: position and texture coordinate
             Attribute(w, "vs_v0", 0);
             Attribute(w, "vs_v1", 2);
 
             Shader(w, false, fragment);
-            w.Write((byte)1);
+            w.Write((byte)1); // one sampler: 2D, texture slot 0, sampler slot 0, device state
             w.Write((byte)0);
             w.Write((byte)0);
             w.Write((byte)0);
             w.Write(false);
             w.Write("ps_s0");
-            w.Write((byte)5);
+            w.Write((byte)5); // bound to TrailTex
+            w.Write((byte)1); // one constant buffer: ps_uniforms_vec4
             w.Write((byte)1);
-            w.Write((byte)1);
-            w.Write((byte)0);
+            w.Write((byte)0); // no attributes
 
             w.Write(6);
             Parameter(w, ClassMatrix, TypeSingle, "World", 4);
@@ -97,7 +97,7 @@ static class Program
             Parameter(w, ClassScalar, TypeSingle, "LeadDistance", 1);
             Parameter(w, ClassObject, TypeTexture2D, "TrailTex", 0);
 
-            w.Write(1);
+            w.Write(1); // one technique with one pass: vertex shader 0, pixel shader 1
             w.Write("Trail");
             w.Write(0);
             w.Write(1);
@@ -105,7 +105,7 @@ static class Program
             w.Write(0);
             w.Write(0);
             w.Write(1);
-            w.Write(false);
+            w.Write(false); // no blend, depth or rasterizer state
             w.Write(false);
             w.Write(false);
         }
