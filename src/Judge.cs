@@ -483,12 +483,10 @@ namespace Slither
                 float scl = 1f;
                 SlitherGame.GameSpaceToScreenSpace(puck.Position, puck.Radius, ref pos, ref scl);
                 pos *= TargetScaleFactor;
-                // A negative or off-screen X wraps into another row. Only overflow past the end of
-                // the table is rejected.
                 int samplePos = ((int)pos.Y * TargetTexture.Width + (int)pos.X);
-                // Pucks whose index falls beyond the table are not counted, as are pucks sitting
+                // Pucks whose centre lies off the table are not counted, as are pucks sitting
                 // in neutral regions.
-                if (samplePos < TargetTexture.Width * TargetTexture.Height)
+                if (pos.X >= 0 && pos.Y >= 0 && pos.X < TargetTexture.Width && pos.Y < TargetTexture.Height)
                 {
                     int firstTwoIndex = IDTable[samplePos];
                     ScoreRegion thisregion = regions[firstTwoIndex];

@@ -72,7 +72,9 @@ namespace Slither.Tests
             fixture.Frame();
 
             // Level 1: the good puck at (20, 20) lies inside this loop, the others outside. A loop
-            // turning left marks its inside bad, so the good puck counts against.
+            // turning left marks its inside bad, so the good puck counts against. A puck pushed
+            // off the top of the stage is not counted.
+            Game.Pucks.Add(new Puck { Alignment = true, Position = new Vector2(20, -3) });
             fixture.Circle(7.5f, true);
 
             Assert.Equal(State.Score, Game.State);
