@@ -49,13 +49,12 @@ namespace Slither
             reader.MoveToAttribute("Alignment");
             Alignment = bool.Parse(reader.Value);
             reader.MoveToAttribute("Radius");
-            // float.Parse uses the current culture, so a comma decimal locale reads these values
-            // differently.
-            Radius = float.Parse(reader.Value);
+            // read as XML numbers, the form SaveLevel writes, whatever the current culture.
+            Radius = XmlConvert.ToSingle(reader.Value);
             reader.MoveToAttribute("StartPositionX");
-            Position.X = float.Parse(reader.Value);
+            Position.X = XmlConvert.ToSingle(reader.Value);
             reader.MoveToAttribute("StartPositionY");
-            Position.Y = float.Parse(reader.Value);
+            Position.Y = XmlConvert.ToSingle(reader.Value);
         }
 
         public void Update()

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
@@ -160,6 +161,7 @@ namespace Slither.Tests
             string original = File.ReadAllText(file);
             Directory.CreateDirectory("Saved");
             File.WriteAllText("Saved/Level1.xml", original);
+            CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {
                 Game.DataPath = "Saved/";
@@ -175,6 +177,12 @@ namespace Slither.Tests
                 fixture.Release(Buttons.LeftStick);
                 Assert.Equal(File.ReadAllText(file), File.ReadAllText("Saved/Level1.xml"));
 
+                // The new puck sits at the head, off the whole units: a culture whose decimal
+                // separator is a comma reads the file as written.
+                var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+                comma.NumberFormat.NumberDecimalSeparator = ",";
+                comma.NumberFormat.NumberGroupSeparator = ".";
+                CultureInfo.CurrentCulture = comma;
                 Game.LoadLevel("Level1");
                 Assert.Equal(speed, Game.TheSnake.Speed);
                 Assert.Equal(length, Trail.MaxLength);
@@ -182,6 +190,7 @@ namespace Slither.Tests
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 Game.DataPath = null;
                 File.WriteAllText(file, original);
             }
