@@ -24,7 +24,7 @@ namespace Slither
         public static int SegmentsPerChunk = 10;
         public static float SegmentLength = 1f;
         /// <summary>
-        /// This is compared against squared distances, and it is not updated when SegmentLength is
+        /// This is compared against squared distances, and it is updated when SegmentLength is
         /// loaded from XML.
         /// </summary>
         public static float SegmentLengthSquared = 1f;
@@ -60,8 +60,48 @@ namespace Slither
         /// </summary>
         public void LoadContent(string filename)
         {
-            // The chunk arrays are sized here, before the XML file is read. Chunk counts loaded
-            // from the file therefore only take effect on a later LoadContent or Reset.
+            TrailDec = VertexPositionTexture.VertexDeclaration;
+            using (XmlReader XmlIn = XmlReader.Create(filename))
+            {
+                XmlIn.MoveToContent();
+                while (XmlIn.Read())
+                {
+                    if (XmlIn.NodeType == XmlNodeType.Element)
+                    {
+                        if (XmlIn.Name == "TrailEffect")
+                        {
+                            TrailEffect = SlitherGame.ContentMan.Load<Effect>(XmlIn.ReadElementContentAsString());
+                        }
+                        else if (XmlIn.Name == "TrailTexture")
+                        {
+                            TrailTexture = SlitherGame.ContentMan.Load<Texture2D>(XmlIn.ReadElementContentAsString());
+                            // This requires the TrailEffect element to come before TrailTexture in
+                            // the file. Otherwise TrailEffect is null at this point.
+                            TrailEffect.Parameters["TrailTex"].SetValue(TrailTexture);
+                        }
+                        else if (XmlIn.Name == "MaxLength")
+                        {
+                            MaxLength = XmlIn.ReadElementContentAsFloat();
+                        }
+                        else if (XmlIn.Name == "SegmentLength")
+                        {
+                            SegmentLength = XmlIn.ReadElementContentAsFloat();
+                            SegmentLengthSquared = SegmentLength * SegmentLength;
+                        }
+                        else if (XmlIn.Name == "NumberOfChunks")
+                        {
+                            NumberOfChunks = XmlIn.ReadElementContentAsInt();
+                        }
+                        else if (XmlIn.Name == "SegmentsPerChunk")
+                        {
+                            SegmentsPerChunk = XmlIn.ReadElementContentAsInt();
+                        }
+                    }
+                }
+            }
+
+            // The chunk arrays are sized after the XML file is read, so chunk counts loaded from
+            // the file take effect at once.
             Chunks = new Chunk[NumberOfChunks];
             for (int i = 0; i < NumberOfChunks; i++)
             {
@@ -92,45 +132,6 @@ namespace Slither
                 TrailIndices[lineSegment * 6 + 3] = lineSegment * 2;
                 TrailIndices[lineSegment * 6 + 4] = lineSegment * 2 + 3;
                 TrailIndices[lineSegment * 6 + 5] = lineSegment * 2 + 2;
-            }
-
-            TrailDec = VertexPositionTexture.VertexDeclaration;
-            using (XmlReader XmlIn = XmlReader.Create(filename))
-            {
-                XmlIn.MoveToContent();
-                while (XmlIn.Read())
-                {
-                    if (XmlIn.NodeType == XmlNodeType.Element)
-                    {
-                        if (XmlIn.Name == "TrailEffect")
-                        {
-                            TrailEffect = SlitherGame.ContentMan.Load<Effect>(XmlIn.ReadElementContentAsString());
-                        }
-                        else if (XmlIn.Name == "TrailTexture")
-                        {
-                            TrailTexture = SlitherGame.ContentMan.Load<Texture2D>(XmlIn.ReadElementContentAsString());
-                            // This requires the TrailEffect element to come before TrailTexture in
-                            // the file. Otherwise TrailEffect is null at this point.
-                            TrailEffect.Parameters["TrailTex"].SetValue(TrailTexture);
-                        }
-                        else if (XmlIn.Name == "MaxLength")
-                        {
-                            MaxLength = XmlIn.ReadElementContentAsFloat();
-                        }
-                        else if (XmlIn.Name == "SegmentLength")
-                        {
-                            SegmentLength = XmlIn.ReadElementContentAsFloat();
-                        }
-                        else if (XmlIn.Name == "NumberOfChunks")
-                        {
-                            NumberOfChunks = XmlIn.ReadElementContentAsInt();
-                        }
-                        else if (XmlIn.Name == "SegmentsPerChunk")
-                        {
-                            SegmentsPerChunk = XmlIn.ReadElementContentAsInt();
-                        }
-                    }
-                }
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -28,6 +29,30 @@ namespace Slither.Tests
             Assert.True(snake.Tail.Pick(ref head, snake.TailBiteSize));
             Assert.False(snake.CheckForClosed());
             Assert.Equal(SlitherGame.GameState.Playing, Game.State);
+        });
+
+        [Fact]
+        public void LevelFileSizesTheTrail() => fixture.Run(() =>
+        {
+            string file = "Content/Levels/Trail.xml";
+            File.WriteAllText(file, File.ReadAllText("Content/Levels/Level1.xml").Replace("</Level>",
+                "<SegmentLength>2</SegmentLength>\n<NumberOfChunks>12</NumberOfChunks>\n<SegmentsPerChunk>12</SegmentsPerChunk>\n</Level>"));
+            try
+            {
+                Game.LoadLevel("Trail");
+                Game.State = SlitherGame.GameState.Playing;
+                fixture.Frame(75);
+
+                Trail tail = Game.TheSnake.Tail;
+                Assert.Equal(12, tail.Chunks.Length);
+                Assert.True(Vector3.Distance(tail.Chunks[0].Points[1], tail.Chunks[0].Points[2]) > 2);
+            }
+            finally
+            {
+                File.Delete(file);
+                Trail.NumberOfChunks = Trail.SegmentsPerChunk = 10;
+                Trail.SegmentLength = Trail.SegmentLengthSquared = 1;
+            }
         });
 
         [Fact]
