@@ -261,10 +261,10 @@ namespace Slither
                 if (!chunk.Active)
                     continue;
 
-                // An axis-aligned bounds check skips chunks the origin cannot touch. A hit within
-                // radius just outside the box is missed.
-                if (origin.X < chunk.Min.X || origin.Y < chunk.Min.Y ||
-                    origin.X > chunk.Max.X || origin.Y > chunk.Max.Y)
+                // An axis-aligned bounds check, grown by radius, skips chunks the origin cannot
+                // touch.
+                if (origin.X < chunk.Min.X - radius || origin.Y < chunk.Min.Y - radius ||
+                    origin.X > chunk.Max.X + radius || origin.Y > chunk.Max.Y + radius)
                 {
                     continue;
                 }
@@ -282,18 +282,17 @@ namespace Slither
                     Vector2 v = origin - start;
                     Vector2 u = end - start;
 
-                    // Projection of the origin onto the segment, which assumes the segment length
-                    // equals SegmentLength.
-                    float d = Vector2.Dot(v, u) / Trail.SegmentLength;
+                    // Projection of the origin onto the segment, scaled by the segment's length.
+                    float d = Vector2.Dot(v, u);
 
                     float distSqrd = float.MaxValue;
-                    if (d > Trail.SegmentLength)
+                    if (d > u.LengthSquared())
                     {
                         //Use Dist of End
                         Vector2 testV = origin - end;
                         distSqrd = testV.LengthSquared();
                     }
-                    else if (d < 0)
+                    else if (d <= 0)
                     {
                         //Use Dist of Start
                         Vector2 testV = origin - start;
@@ -301,8 +300,8 @@ namespace Slither
                     }
                     else
                     {
-                        //Calc using d as dist along
-                        distSqrd = (origin - (start + ((u * d) / Trail.SegmentLength))).LengthSquared();
+                        //Calc using d over the squared length as the fraction along
+                        distSqrd = (origin - (start + ((u * d) / u.LengthSquared()))).LengthSquared();
                     }
 
                     if (distSqrd > radius * radius)
