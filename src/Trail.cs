@@ -200,9 +200,12 @@ namespace Slither
                 {
 
                     Chunks[CurrentChunk].Current = false;
-                    // Wraps around and overwrites the oldest chunk. Its first point is seeded with
-                    // the current position so the strip stays continuous across chunks.
+                    // Wraps around and overwrites the oldest chunk, whose bounds start again. Its
+                    // first point is seeded with the current position so the strip stays
+                    // continuous across chunks.
                     CurrentChunk = (CurrentChunk + 1) % Trail.NumberOfChunks;
+                    Chunks[CurrentChunk].Min = Vector2.One * 128f;
+                    Chunks[CurrentChunk].Max = Vector2.Zero;
                     Chunks[CurrentChunk].Active = true;
                     Chunks[CurrentChunk].Points[0] = pos;
                     Chunks[CurrentChunk].VertexData[0].Position = right;
@@ -272,7 +275,8 @@ namespace Slither
                 Vector2 start = new Vector2();
                 Vector2 end = new Vector2();
 
-                for (int i = 0; i < chunk.Points.Length-1; i++)
+                // The chunk being written ends at the head; its points past the head are old.
+                for (int i = 0; i < (chunk.Current ? CurrentSegment + 1 : chunk.Points.Length-1); i++)
                 {
                     start.X = chunk.Points[i].X;
                     start.Y = chunk.Points[i].Y;

@@ -29,6 +29,23 @@ namespace Slither.Tests
             Assert.True(snake.Tail.Pick(ref head, snake.TailBiteSize));
             Assert.False(snake.CheckForClosed());
             Assert.Equal(SlitherGame.GameState.Playing, Game.State);
+
+            // 112 units on the ring of 100 segments: the chunk being written again still holds
+            // last lap's points past the head, and the line from the head to them is no trail.
+            Trail tail = snake.Tail;
+            snake.Position = Vector2.Zero;
+            snake.Distance = 0;
+            tail.SetStartingPos(snake);
+            for (int i = 0; i < 320; i++)
+            {
+                snake.Velocity = i < 160 ? Vector2.UnitX : Vector2.UnitY;
+                snake.Position += snake.Velocity * 0.35f;
+                snake.Distance += 0.35f;
+                tail.Update(snake);
+            }
+            Vector3 old = tail.Chunks[tail.CurrentChunk].Points[tail.CurrentSegment + 2];
+            Vector2 off = snake.Position + 2 * Vector2.Normalize(new Vector2(old.X, old.Y) - snake.Position);
+            Assert.False(tail.Pick(ref off, 0.5f));
         });
 
         [Fact]
