@@ -365,8 +365,8 @@ namespace Slither
                         regions[nextRegion] = Current;
                         trueRegion[nextRegion] = nextRegion;
 
-                        // This write is overwritten at line 344. The new region's ID is set either
-                        // way.
+                        // This write is overwritten after the branches below. The new region's ID is
+                        // set either way.
                         IDTable[slot] = nextRegion;
 
                         nextRegion++;
@@ -488,8 +488,8 @@ namespace Slither
                 // in neutral regions.
                 if (pos.X >= 0 && pos.Y >= 0 && pos.X < TargetTexture.Width && pos.Y < TargetTexture.Height)
                 {
-                    int firstTwoIndex = IDTable[samplePos];
-                    ScoreRegion thisregion = regions[firstTwoIndex];
+                    int regionID = IDTable[samplePos];
+                    ScoreRegion thisregion = regions[regionID];
                     // Puck.Alignment true counts as good in positive regions. The logic is
                     // mirrored for false.
                     if (thisregion.Align > 0 && puck.Alignment)
@@ -521,8 +521,8 @@ namespace Slither
         {
             while (trueRegion[regionID] != regionID)
             {
-                ScoreRegion neutralle = regions[regionID];
-                neutralle.Align = 0;
+                ScoreRegion merged = regions[regionID];
+                merged.Align = 0;
                 regionID = trueRegion[regionID];
             }
             ScoreRegion neutral = regions[regionID];
