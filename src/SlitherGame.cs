@@ -80,7 +80,7 @@ namespace Slither
                 state = value;
                 // Each state change stamps its start time. The score and leaving transitions
                 // measure their scroll from this value.
-                StateStartTime = (float)Slither.SlitherGame.Time.TotalGameTime.TotalSeconds;
+                StateStartTime = (float)Time.TotalGameTime.TotalSeconds;
             }
             get { return state; }
         }
@@ -493,7 +493,7 @@ namespace Slither
             // visible.
             if (padState.IsButtonUp(Buttons.RightShoulder)) DrawSimulation();
 
-            float totalTime = (float)(Slither.SlitherGame.Time.TotalGameTime.TotalSeconds);
+            float totalTime = (float)Time.TotalGameTime.TotalSeconds;
             float stateTime = totalTime - StateStartTime;
 
             float scrollProgress = stateTime / ScoreScrollTime;
@@ -523,11 +523,11 @@ namespace Slither
             screenPos.Y = (Viewport.Height - ScoreFrame.Height) / 2.0f;
             Sprites.Draw(ScoreFrame, screenPos + scrollMove, Color.White);
 
-            string mailString = CurrentScore.ToString();
-            Vector2 strSize = Font.MeasureString(mailString);
+            string scoreString = CurrentScore.ToString();
+            Vector2 strSize = Font.MeasureString(scoreString);
             screenPos.X = (Viewport.Width - strSize.X) / 2.0f;
             screenPos.Y = (Viewport.Height - strSize.Y) / 2.0f;
-            Sprites.DrawString(Font, mailString, screenPos + scrollMove, FontColor);
+            Sprites.DrawString(Font, scoreString, screenPos + scrollMove, FontColor);
             Sprites.End();
         }
 
@@ -642,7 +642,7 @@ namespace Slither
             }
             else
             {
-                scale = (float)Graphics.GraphicsDevice.Viewport.Width / StageWidth;
+                scale = Graphics.GraphicsDevice.Viewport.Width / StageWidth;
                 yOffset = (Graphics.GraphicsDevice.Viewport.Height - (StageHeight * scale)) / 2.0f;
             }
 
