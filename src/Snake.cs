@@ -158,7 +158,7 @@ namespace Slither
 			float curDir=(float)Math.Atan2(Direction.Y, Direction.X);
 			// Atan2 returns -pi..pi, adding 2pi and taking the remainder maps it to 0..2pi, e.g.
 			// -pi/2 becomes 3pi/2.
-			curDir=(curDir+2*MathHelper.Pi)%(2*MathHelper.Pi);
+			curDir=(curDir+MathHelper.TwoPi)%MathHelper.TwoPi;
 			GamePadState pad = GamePad.GetState(PlayerIndex.One);
 						
 			Vector2 deltaDir=pad.ThumbSticks.Left;
@@ -194,18 +194,18 @@ namespace Slither
 			if (!editorMode)//this stops turning rate in editor mode, and makes it a simple vector
 			{
 				float deltaAngle=(float)Math.Atan2(deltaDir.Y, deltaDir.X);
-				deltaAngle=(deltaAngle+2*MathHelper.Pi)%(2*MathHelper.Pi);
+				deltaAngle=(deltaAngle+MathHelper.TwoPi)%MathHelper.TwoPi;
 
 				float deltaChange=deltaAngle-curDir;
 				// wrap the difference into -pi..pi so the head turns the short way, e.g. 0.1 to
 				// 6.2 is -0.18 not 6.1.
 				if (deltaChange>MathHelper.Pi)
 				{
-					deltaChange=deltaChange-2*MathHelper.Pi;
+					deltaChange=deltaChange-MathHelper.TwoPi;
 				}
 				if (deltaChange<-MathHelper.Pi)
 				{
-					deltaChange=deltaChange+2*MathHelper.Pi;
+					deltaChange=deltaChange+MathHelper.TwoPi;
 				}
 				// clamp to MaxTurnRate per update, so turning speed depends on frame rate, not on
 				// elapsed time.
