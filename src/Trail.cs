@@ -231,7 +231,7 @@ namespace Slither
         private void UpdateChunk(ref Chunk chunk, int segment, ref Vector3 pos, ref Vector3 left, ref Vector3 right, float u)
         {
             // The caller's segment value s writes point s+1 and vertices 2s+2 and 2s+3. The bounds
-            // only ever grow until Reset.
+            // only ever grow until the chunk is reused.
             chunk.Points[segment + 1] = pos;
             chunk.VertexData[(segment + 1) * 2].Position = right;
             chunk.VertexData[(segment + 1) * 2 + 1].Position = left;
