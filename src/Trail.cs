@@ -288,9 +288,10 @@ namespace Slither
 
                     // Projection of the origin onto the segment, scaled by the segment's length.
                     float d = Vector2.Dot(v, u);
+                    float lengthSquared = u.LengthSquared();
 
                     float distSqrd = float.MaxValue;
-                    if (d > u.LengthSquared())
+                    if (d > lengthSquared)
                     {
                         //Use Dist of End
                         Vector2 testV = origin - end;
@@ -305,7 +306,7 @@ namespace Slither
                     else
                     {
                         //Calc using d over the squared length as the fraction along
-                        distSqrd = (origin - (start + ((u * d) / u.LengthSquared()))).LengthSquared();
+                        distSqrd = (origin - (start + ((u * d) / lengthSquared))).LengthSquared();
                     }
 
                     if (distSqrd > radius * radius)
